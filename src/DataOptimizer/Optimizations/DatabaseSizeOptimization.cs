@@ -1,5 +1,4 @@
 using System.Data.SqlServerCe;
-using Elrerio.Soft.DataModel.Entities;
 using Utilities;
 using Action = System.Action;
 
