@@ -34,6 +34,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer
 
             if (NeedFixErrorData())
             {
+                m_optimizations.Add(new NullChangeOptimization());
                 m_optimizations.Add(new BatchChangesOptimization());
                 m_optimizations.Add(new ApplicationDirectoryOptimization());
                 m_optimizations.Add(new CompanyMachinesOptimization());
@@ -42,6 +43,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer
                 m_optimizations.Add(new CityDataOptimization());
                 m_optimizations.Add(new CompanyCommunitiesOptimization());
                 m_optimizations.Add(new BlankCommunitiesOptimization());
+                m_optimizations.Add(new LackHouseCompanyCommunitiesOptimization());
                 m_optimizations.Add(new CompanyCommunitiesHouseDetailOptimization());
                 m_optimizations.Add(new HouseCompanyCommunitiesOptimization());
                 m_optimizations.Add(new ControlCharactersOptimization());

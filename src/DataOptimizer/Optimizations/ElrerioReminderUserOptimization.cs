@@ -31,7 +31,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
         {
             //未向上同步的Changes记录执行等待同步的FoowwReminderUsers记录
             const string elrerioReminderQuery =
-                "SELECT PKUser,PKFoowwreminder,PKElrerioReminderUser FROM ElrerioReminderUsers WHERE PKElrerioReminderUser IN (SELECT PKObject FROM Changes WHERE Status=0 AND SyncType=0 AND TableName='ElrerioReminderUsers')";
+                "SELECT PKUser,PKElrerioReminder,PKElrerioReminderUser FROM ElrerioReminderUsers WHERE PKElrerioReminderUser IN (SELECT PKObject FROM Changes WHERE Status=0 AND SyncType=0 AND TableName='ElrerioReminderUsers')";
             List<ElrerioReminderUser> unsyncedElrerioReminder = DatabaseOperations.Query<ElrerioReminderUser>(elrerioReminderQuery).ToList();
             if (unsyncedElrerioReminder.Count <= 0)
                 return;

@@ -448,7 +448,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             string escapedCommunityName = communityName.Replace("'", "''");
             string sqlQueryTargetCommunity = findCommunityWithFullName
                 ? string.Format(
-                    @"SELECT b.PKDistrict,b.PKBlock,c.PKCommunity, c.Community As Name FROM Communities c JOIN Blocks b ON c.PKBlock = b.PKBlock WHERE Community = '{0}' OR CommunityPinyinAbbr = '{1}'", escapedCommunityName, (PinYinHelper.GetPinYinFull(communityName) ?? string.Empty).Replace("'", "''"))
+                    @"SELECT b.PKDistrict,b.PKBlock,c.PKCommunity, c.Community As Name FROM Communities c JOIN Blocks b ON c.PKBlock = b.PKBlock WHERE Community = '{0}' OR CommunityPinyin = '{1}'", escapedCommunityName, (PinYinHelper.GetPinYinFull(communityName) ?? string.Empty).Replace("'", "''"))
                 : string.Format(
                     @"SELECT b.PKDistrict,b.PKBlock,c.PKCommunity, c.Community As Name FROM Communities c JOIN Blocks b ON c.PKBlock = b.PKBlock WHERE Community like '%{0}%'", escapedCommunityName);
             var targetCommunities = DatabaseOperations.Query<PublicCommunity>(connection, sqlQueryTargetCommunity);
