@@ -161,6 +161,19 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
             }
         }
 
+        [Fact]
+        public void AnErrorAfterTheBackupRestoresIt()
+        {
+            using (var program = new ProgramFolder())
+            {
+                CreateDatabase(program.Combine("ElrerioCE.sdf"));
+                string output = program.Run();
+
+                Assert.Contains("数据库文件优化失败，备份的数据库文件已经恢复！", output);
+                Assert.DoesNotContain("数据库大小优化...", output);
+            }
+        }
+
         /// <summary>
         /// 优化标题：分隔线前的一行
         /// </summary>
