@@ -1,19 +1,24 @@
 // 替身（stand-in）：代替 SQL Server Compact 4.0 的 System.Data.SqlServerCe（Windows 原生引擎，这里无法加载）。
 // .sdf 文件就是 SQLite 数据库文件，语句交给 Microsoft.Data.Sqlite 执行；只改写 SQLite 没有的 SqlCe 语法，
-// 读出的值按列的声明类型还原成 SqlCe 的类型。不参与 TransactionScope：每条语句各自提交。
+// 读出的值按列的声明类型还原成 SqlCe 的类型。TransactionScope 中第一个打开的连接参与其事务，其后打开的连接各自提交。
 using System.Collections;
 using System.Data.Common;
 using System.Text.RegularExpressions;
+using System.Transactions;
 using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
 {
     /// <summary>
-    /// SqlCe数据库连接：打开连接字符串中Data Source指定的已有文件，不使用连接池
+    /// SqlCe数据库连接：打开连接字符串中Data Source指定的已有文件，不使用连接池；
+    /// TransactionScope中第一个打开的连接参与其事务，关闭推迟到事务提交或回滚之后
     /// </summary>
-    public class SqlCeConnection : SqliteConnection
+    public class SqlCeConnection : SqliteConnection, IEnlistmentNotification
     {
+        private static System.Transactions.Transaction s_enlistedTransaction;
         private string m_connectionString;
+        private SqliteTransaction m_transaction;
+        private bool m_closePending;
 
         public SqlCeConnection(string connectionString)
             : base(connectionString)
@@ -49,12 +54,65 @@ namespace System.Data.SqlServerCe
             CreateFunction("CHARINDEX", (string find, string search) =>
                 find == null || search == null ? (int?)null : search.IndexOf(find, StringComparison.Ordinal) + 1);
             CreateFunction("LEN", (string text) => text == null ? (int?)null : text.TrimEnd(' ').Length);
+            System.Transactions.Transaction ambientTransaction = System.Transactions.Transaction.Current;
+            if (ambientTransaction != null && ambientTransaction != s_enlistedTransaction)
+            {
+                s_enlistedTransaction = ambientTransaction;
+                m_transaction = BeginTransaction();
+                ambientTransaction.EnlistVolatile(this, EnlistmentOptions.None);
+            }
         }
 
         public override SqliteCommand CreateCommand()
         {
-            return new SqlCeCommand { Connection = this };
+            return new SqlCeCommand { Connection = this, Transaction = m_transaction };
         }
+
+        public override void Close()
+        {
+            m_closePending = m_transaction != null;
+            if (!m_closePending)
+            {
+                base.Close();
+            }
+        }
+
+        #region IEnlistmentNotification
+
+        void IEnlistmentNotification.Prepare(PreparingEnlistment preparingEnlistment)
+        {
+            preparingEnlistment.Prepared();
+        }
+
+        void IEnlistmentNotification.Commit(Enlistment enlistment)
+        {
+            m_transaction.Commit();
+            EndTransaction(enlistment);
+        }
+
+        void IEnlistmentNotification.Rollback(Enlistment enlistment)
+        {
+            m_transaction.Rollback();
+            EndTransaction(enlistment);
+        }
+
+        void IEnlistmentNotification.InDoubt(Enlistment enlistment)
+        {
+            EndTransaction(enlistment);
+        }
+
+        private void EndTransaction(Enlistment enlistment)
+        {
+            s_enlistedTransaction = null;
+            m_transaction = null;
+            if (m_closePending)
+            {
+                Close();
+            }
+            enlistment.Done();
+        }
+
+        #endregion
     }
 
     /// <summary>
