@@ -8,7 +8,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
     public class ZipFileHelperTests
     {
         [Fact]
-        public void UnZipFileExtractsIntoItsOwnFolderAndRefusesAFileThatIsNotAZip()
+        public void UnZipFileExtractsIntoItsOwnFolderAndRefusesAFileThatIsNotAZipOrAnEntryOutsideIt()
         {
             string directory = Path.Combine(Path.GetTempPath(), "DataOptimizer-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(directory, "content"));
@@ -19,6 +19,14 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
             Assert.True(ZipFileHelper.UnZipFile(Path.Combine(directory, "city_bin.zip")));
             Assert.Equal("城市数据", File.ReadAllText(Path.Combine(directory, "city.bin")));
             Assert.False(ZipFileHelper.UnZipFile(Path.Combine(directory, "broken.zip")));
+
+            Directory.CreateDirectory(Path.Combine(directory, "download"));
+            using (ZipArchive archive = ZipFile.Open(Path.Combine(directory, "download", "parent.zip"), ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("../outside.txt");
+            }
+            Assert.False(ZipFileHelper.UnZipFile(Path.Combine(directory, "download", "parent.zip")));
+            Assert.False(File.Exists(Path.Combine(directory, "outside.txt")));
             Directory.Delete(directory, true);
         }
     }
