@@ -32,8 +32,9 @@ namespace Elrerio.Soft.Tools.DataOptimizer
                 OnOptimize(context);
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                WriteBadNews(ex.Message);
                 return false;
             }
         }

@@ -21,6 +21,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer
         private const string DatabaseFile = "ElrerioCE.sdf";
         private static readonly string BackupFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OptimizationBackup");
         private List<Optimization> m_optimizations = new List<Optimization>();
+        private bool m_databaseBackedUp;
 
         #endregion
 
@@ -82,8 +83,12 @@ namespace Elrerio.Soft.Tools.DataOptimizer
                     //检查该优化是否需要优化
                     if (item.NeedOptimize(context))
                     {
-                        //执行优化
-                        item.Optimize(context);
+                        //执行优化，优化失败时恢复被备份的数据库文件并停止优化
+                        if (!item.Optimize(context))
+                        {
+                            RestoreDatabase();
+                            return;
+                        }
                     }
                     Logger.Instance.WriteMessage(OptimizationSeperator);
                 }
@@ -237,13 +242,15 @@ namespace Elrerio.Soft.Tools.DataOptimizer
             string src = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DatabaseFile);
             string dst = Path.Combine(BackupFolder, DatabaseFile);
             File.Copy(src, dst, true);
+            m_databaseBackedUp = true;
             Logger.Instance.WriteMessage("数据库文件已经备份到Backup目录！");
             Logger.Instance.WriteMessage(OptimizationSeperator);
         }
 
         private void RestoreDatabase()
         {
-            if (DatabaseHelper.IsDataCenter)
+            //只恢复本次优化备份的数据库文件
+            if (DatabaseHelper.IsDataCenter || !m_databaseBackedUp)
             {
                 return;
             }

@@ -56,6 +56,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
                     string.Format(user, Id('2', 1), Id('3', 1), 1, City), string.Format(user, Id('2', 2), Id('3', 2), 2, City), string.Format(user, Id('2', 3), Id('3', 3), 3, City),
                     string.Format("INSERT INTO HouseDealSecond VALUES ('{0}', NULL, '{1}', NULL, '', 100, 0); INSERT INTO HouseDealRent VALUES ('{2}', NULL, '{3}', NULL, '', 200, 0);",
                         Id('a', 1), Id('3', 1), Id('a', 2), Id('3', 2)));
+                CreateDatabase(program.Combine("Server.sdf"));
                 program.Configure("NeedFixErrorData", RepairValue);
                 Directory.CreateDirectory(program.Combine("Settings"));
                 File.WriteAllText(program.Combine("Settings", "UserSetting.xml"), string.Format("<UserSetting><LastUser>{0}@example.com</LastUser></UserSetting>", Id('3', 1)));
@@ -93,7 +94,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
         }
 
         [Fact]
-        public void AFailingOptimizationDoesNotStopTheNextOnes()
+        public void AFailingOptimizationIsLoggedAndTheBackupRestored()
         {
             using (var program = new ProgramFolder())
             {
@@ -101,9 +102,10 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
                 program.Configure("NeedFixErrorData", RepairValue);
                 string output = program.Run();
 
-                Assert.Equal(AllTitles, Titles(output));
-                Assert.DoesNotContain("更新城市数据成功", output);
-                Assert.DoesNotContain("恢复", output);
+                Assert.Equal(AllTitles.Take(8), Titles(output));
+                Assert.Contains("unable to open database file", output);
+                Assert.Contains("数据库文件优化失败，备份的数据库文件已经恢复！", output);
+                Assert.Single(Query(program.Combine("ElrerioCE.sdf"), "SELECT * FROM CompanyMachines"));
             }
         }
 
@@ -154,9 +156,12 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
         {
             using (var program = new ProgramFolder())
             {
+                Directory.CreateDirectory(program.Combine("OptimizationBackup"));
+                CreateDatabase(program.Combine("OptimizationBackup", "ElrerioCE.sdf"));
                 string output = program.Run();
 
                 Assert.Contains("ElrerioCE.sdf", output);
+                Assert.False(File.Exists(program.Combine("ElrerioCE.sdf")));
                 Assert.Equal(output, File.ReadAllText(Assert.Single(Directory.GetFiles(program.Combine("OptimizationLogs")))));
             }
         }
