@@ -31,11 +31,13 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
             string batchParameter = "Update Houses SET PKDistrict='{0}', PKBlock='{1}', PKCommunity='{2}' WHERE PKCompanyCommunity='{3}'";
             CreateDatabase(ClientDatabase, PublicCommunities,
                 string.Format("INSERT INTO CompanyCommunities VALUES ('{0}', '{1}', NULL, '{2}', '西单北里', 0);", companyCommunity, Company, Community2),
-                Change(Id('c', 1), "Houses", Id('9', 1), 0, 0, 1, string.Format(batchParameter, District1, Block1, Id('6', 77), companyCommunity)));
+                Change(Id('c', 1), "Houses", Id('9', 1), 0, 0, 1, string.Format(batchParameter, District1, Block1, Id('6', 77), companyCommunity)),
+                Change(Id('c', 2), "Houses", Id('9', 2), 0, 0, 1, string.Format("Update Houses SET PKCommunity='{0}' WHERE PKCompanyCommunity='{1}'", Id('6', 77), companyCommunity)));
 
             Assert.True(Run(new BatchChangesOptimization(), Context()));
-            Assert.Equal(new[] { string.Format(batchParameter, District2, Block2, Community2, companyCommunity) },
-                Query(ClientDatabase, "SELECT BatchParameter FROM Changes"));
+            Assert.Equal(new[] { string.Format(batchParameter, District2, Block2, Community2, companyCommunity),
+                string.Format("Update Houses SET PKCommunity='{0}' WHERE PKCompanyCommunity='{1}'", Community2, companyCommunity) },
+                Query(ClientDatabase, "SELECT BatchParameter FROM Changes ORDER BY PKChange"));
         }
 
         [Fact]
@@ -117,6 +119,24 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
             Assert.Equal(new[] { "阳光花园|1", "西单北里|1", "其他|1" }, Query(ClientDatabase, "SELECT Community, IsChecked FROM Communities ORDER BY CommunityID"));
             Assert.Equal(new[] { Id('c', 2) }, Query(ClientDatabase, "SELECT PKChange FROM Changes"));
             Assert.Equal(new[] { "1|0", "99|0" }, Query(ClientDatabase, "SELECT ScopeType, LastUpdateTime FROM TableLastUpdateTime ORDER BY ScopeType"));
+        }
+
+        [Fact]
+        public void CityDataOptimizationTakesEmptyServerListsAndKeepsTheCityDataWhenTheUpdateFails()
+        {
+            string clientCityData = string.Format(@"INSERT INTO Districts VALUES ('{0}', 1, '{1}', '旧区', 1, NULL);
+                INSERT INTO Blocks VALUES ('{2}', 3, '{0}', '旧板块', 1, NULL, 'jiubankuai', 'jbk');", District1, City, Id('5', 3));
+            CreateDatabase(ServerDatabase, string.Format("INSERT INTO Districts VALUES ('{0}', 2, '{1}', '西城区', 1, NULL);", District2, City));
+            CreateDatabase(ClientDatabase, clientCityData);
+            Assert.True(Run(new CityDataOptimization(), Context()));
+            Assert.Equal(new[] { "西城区" }, Query(ClientDatabase, "SELECT District FROM Districts"));
+            Assert.Empty(Query(ClientDatabase, "SELECT * FROM Blocks"));
+
+            CreateDatabase(ServerDatabase, PublicCommunities, "UPDATE Communities SET Address=NULL WHERE CommunityID=9;");
+            CreateDatabase(ClientDatabase, clientCityData);
+            Assert.False(Run(new CityDataOptimization(), Context()));
+            Assert.Equal(new[] { "旧区" }, Query(ClientDatabase, "SELECT District FROM Districts"));
+            Assert.Equal(new[] { "旧板块" }, Query(ClientDatabase, "SELECT Block FROM Blocks"));
         }
 
         [Fact]
@@ -214,7 +234,8 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
             CreateDatabase(ServerDatabase, string.Format(@"
                 INSERT INTO HouseCompanyCommunities VALUES ('{0}', '{2}', '{4}'); INSERT INTO HouseCompanyCommunities VALUES ('{1}', '{3}', '{4}');",
                 Id('b', 11), Id('b', 12), Id('9', 1), Id('9', 2), Id('8', 1)),
-                Change(Id('c', 9), "HouseCompanyCommunities", Id('b', 12), 0, 1));
+                Change(Id('c', 9), "HouseCompanyCommunities", Id('b', 12), 0, 1),
+                Change(Id('c', 10), "HouseCompanyCommunities", Id('b', 12), 0, 1));
             CreateDatabase(ClientDatabase, string.Format(@"
                 INSERT INTO HouseCompanyCommunities VALUES ('{0}', '{2}', '{4}'); INSERT INTO HouseCompanyCommunities VALUES ('{1}', '{3}', '{4}');",
                 Id('b', 1), Id('b', 2), Id('9', 1), Id('9', 2), Id('8', 2)),
@@ -272,8 +293,9 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
             CreateDatabase(ClientDatabase, string.Format(@"
                 INSERT INTO Houses VALUES ('{0}', NULL, NULL, NULL); INSERT INTO Houses VALUES ('{1}', NULL, NULL, NULL);
                 INSERT INTO HouseDealSecond VALUES ('{2}', '{0}', NULL, NULL, '', 0, 1); INSERT INTO HouseDealRent VALUES ('{3}', '{1}', NULL, NULL, '', 0, 0);
-                INSERT INTO HouseImages VALUES ('{4}', '{0}'); INSERT INTO BusinessTracking VALUES ('{5}', '{2}', 1, '', '2026-01-01');",
-                Id('9', 1), Id('9', 2), Id('a', 1), Id('a', 2), Id('7', 1), Id('f', 1)),
+                INSERT INTO HouseImages VALUES ('{4}', '{0}'); INSERT INTO BusinessTracking VALUES ('{5}', '{2}', 1, '', '2026-01-01');
+                INSERT INTO Houses VALUES ('{6}', NULL, NULL, NULL); INSERT INTO HouseDealRent VALUES ('{7}', '{6}', NULL, NULL, '', 0, 1); INSERT INTO HouseDealSecond VALUES ('{8}', '{6}', NULL, NULL, '', 0, 0);",
+                Id('9', 1), Id('9', 2), Id('a', 1), Id('a', 2), Id('7', 1), Id('f', 1), Id('9', 3), Id('a', 3), Id('a', 4)),
                 Change(Id('c', 1), "HouseImages", Id('7', 1), 0, 0),
                 Change(Id('c', 2), "Houses", Id('9', 1), 0, 0),
                 Change(Id('c', 3), "HouseDealSecond", Id('a', 1), 0, 0),
@@ -282,11 +304,11 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
                 Change(Id('c', 6), "Houses", Id('9', 2), 0, 0));
 
             Assert.True(Run(new DeletedItemsOptimization(), Context()));
-            Assert.Equal(new[] { Id('9', 2) }, Query(ClientDatabase, "SELECT PKHouse FROM Houses"));
-            Assert.Empty(Query(ClientDatabase, "SELECT * FROM HouseDealSecond"));
+            Assert.Equal(new[] { Id('9', 2), Id('9', 3) }, Query(ClientDatabase, "SELECT PKHouse FROM Houses ORDER BY PKHouse"));
+            Assert.Equal(new[] { Id('a', 4) }, Query(ClientDatabase, "SELECT PKHouseDealSecond FROM HouseDealSecond"));
             Assert.Empty(Query(ClientDatabase, "SELECT * FROM HouseImages"));
             Assert.Empty(Query(ClientDatabase, "SELECT * FROM BusinessTracking"));
-            Assert.Single(Query(ClientDatabase, "SELECT * FROM HouseDealRent"));
+            Assert.Equal(new[] { Id('a', 2) }, Query(ClientDatabase, "SELECT PKHouseDealRent FROM HouseDealRent"));
             Assert.Equal(new[] { Id('c', 6) }, Query(ClientDatabase, "SELECT PKChange FROM Changes"));
         }
 
@@ -296,16 +318,21 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Tests
             CreateDatabase(ClientDatabase, Change(Id('c', 1), "Houses", Id('9', 1), 0, 0, 1, "UPDATE Houses SET Floor=1"));
             Assert.False(new NullChangeOptimization().NeedOptimize(Context()));
 
-            Execute(ClientDatabase, @"DROP TABLE Changes; CREATE TABLE Changes (PKChange uniqueidentifier, TableName nvarchar(50), PKObject uniqueidentifier,
+            string unreadableChanges = @"DROP TABLE Changes; CREATE TABLE Changes (PKChange uniqueidentifier, TableName nvarchar(50), PKObject uniqueidentifier,
                 ObjectID int, OperateType int, Version int, HasFile bit, ScopeType int, SyncType int, SyncTime bigint, Status int, PKUser uniqueidentifier,
                 PKCompany uniqueidentifier, PKCity uniqueidentifier, IsBatch bit, BatchParameter nvarchar(4000));
-                INSERT INTO Changes (TableName, PKObject) VALUES ('Houses', 'not a guid');");
+                INSERT INTO Changes (TableName, PKObject) VALUES ('Houses', 'not a guid');";
+            Execute(ClientDatabase, unreadableChanges);
             Execute(ClientDatabase, Change(Id('c', 1), "Houses", Id('9', 1), 0, 0, 1, "UPDATE Houses SET Floor=1"));
 
             Assert.True(Run(new NullChangeOptimization(), Context()));
             Assert.Equal(new[] { Id('c', 1) + "|1|UPDATE Houses SET Floor=1" }, Query(ClientDatabase, "SELECT PKChange, IsBatch, BatchParameter FROM Changes WHERE IsBatch=1"));
             Assert.Single(Query(ClientDatabase, "SELECT * FROM Changes"));
             Assert.Throws<Microsoft.Data.Sqlite.SqliteException>(() => Execute(ClientDatabase, Change(Id('c', 1), "Houses", Id('9', 2), 0, 0)));
+
+            Execute(ClientDatabase, unreadableChanges + Change(Id('c', 1), "Houses", Id('9', 1), 0, 0) + Change(Id('c', 1), "Houses", Id('9', 2), 0, 0));
+            Assert.True(Run(new NullChangeOptimization(), Context()));
+            Assert.Equal(3, Query(ClientDatabase, "SELECT * FROM Changes").Count);
         }
     }
 }

@@ -118,25 +118,21 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             List<BlockModel> blocks = citySuiteModel.Blocks;
             List<CommunityModel> communities = citySuiteModel.Communities;
 
-            if (ResetCityData(cityKey))
+            if (ResetCityData(cityKey, GenerateUpdateCityDataSqls(cityKey, districts, blocks, communities)))
             {
                 WriteNormalNews("重置城市数据成功...");
-                if (DatabaseOperations.ExecuteSqls(GenerateUpdateCityDataSqls(cityKey, districts, blocks, communities)))
-                {
-                    WriteGoodNews("更新城市数据成功，优化城市数据结束！");
-                }
-                else
-                {
-                    WriteBadNews("更新城市数据失败，无法优化城市数据！");
-                }
+                WriteGoodNews("更新城市数据成功，优化城市数据结束！");
             }
             else
             {
-                WriteBadNews("重置城市数据失败，无法优化城市数据！");
+                WriteBadNews("更新城市数据失败，无法优化城市数据！");
             }
         }
 
-        private bool ResetCityData(Guid pkCity)
+        /// <summary>
+        /// 重置城市数据，并在同一事务中写入更新城市数据的语句，任一语句失败时重置也被回滚
+        /// </summary>
+        private bool ResetCityData(Guid pkCity, List<string> updateCityDataSqls)
         {
             return DatabaseOperations.ExecuteSqls(new List<string>
                 {
@@ -145,7 +141,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
                     string.Format("DELETE FROM Districts WHERE PKCity='{0}'",pkCity.ToString()),
                     "DELETE FROM Blocks WHERE PKDistrict NOT IN (SELECT PKDistrict FROM Districts)",
                     "DELETE FROM Communities WHERE PKBlock NOT IN (SELECT PKBlock FROM Blocks)"
-                });
+                }.Concat(updateCityDataSqls));
         }
         #endregion
 
@@ -169,7 +165,10 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             {
                 insertDistrictSql.Append(string.Format(valueField, item.PKDistrict, item.DistrictID, item.PKCity, item.District.Replace("'", "''"), item.IsChecked, ConvertGuidToString(item.PKUser)));
             });
-            updateCityDataSqls.Add(TrimEnd(insertDistrictSql.ToString().Trim(), "UNION"));
+            if (districts.Count > 0)
+            {
+                updateCityDataSqls.Add(TrimEnd(insertDistrictSql.ToString().Trim(), "UNION"));
+            }
         }
 
         private void GenerateBlocksInsertSqls(List<BlockModel> blocks, List<string> updateCityDataSqls)
@@ -182,7 +181,10 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
                 insertBlockSql.Append(string.Format(valueField,
                     item.PKBlock, item.BlockID, item.PKDistrict, item.Block.Replace("'", "''"), item.IsChecked, ConvertGuidToString(item.PKUser), item.BlockPinyin.Replace("'", "''"), item.BlockPinyinAbbr.Replace("'", "''")));
             });
-            updateCityDataSqls.Add(TrimEnd(insertBlockSql.ToString().Trim(), "UNION"));
+            if (blocks.Count > 0)
+            {
+                updateCityDataSqls.Add(TrimEnd(insertBlockSql.ToString().Trim(), "UNION"));
+            }
         }
 
         private void GenerateCommunitiesInsertSqls(List<CommunityModel> communities, List<string> updateCityDataSqls)

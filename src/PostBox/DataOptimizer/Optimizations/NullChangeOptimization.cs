@@ -62,12 +62,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
         public void FixChangesTable()
         {
             List<string> loadChangeSqls = LoadChangeData();
-            if (!RecreateChangesTable())
-            {
-                WriteBadNews("数据库修复失败...");
-                return;
-            }
-            if (DatabaseOperations.ExecuteSqls(loadChangeSqls.ToArray()))
+            if (RecreateChangesTable(loadChangeSqls))
             {
                 WriteGoodNews("数据库修复成功！");
             }
@@ -77,7 +72,10 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             }
         }
 
-        private bool RecreateChangesTable()
+        /// <summary>
+        /// 重建Changes表，并在同一事务中写回原有的记录，任一语句失败时重建也被回滚
+        /// </summary>
+        private bool RecreateChangesTable(List<string> loadChangeSqls)
         {
             return DatabaseOperations.ExecuteSqls(new List<string>
             {
@@ -101,7 +99,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
 	            [BatchParameter] nvarchar(4000)
             )",
                 @"ALTER TABLE [Changes] ADD CONSTRAINT [PK_PKChange] PRIMARY KEY ([PKChange])",
-            }.ToArray());
+            }.Concat(loadChangeSqls));
         }
 
         public static List<string> LoadChangeData()
