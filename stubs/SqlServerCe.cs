@@ -118,7 +118,7 @@ namespace System.Data.SqlServerCe
     /// <summary>
     /// SqlCe数据库引擎
     /// </summary>
-    public class SqlCeEngine
+    public class SqlCeEngine : IDisposable
     {
         private readonly string m_connectionString;
 
@@ -139,6 +139,13 @@ namespace System.Data.SqlServerCe
                 command.CommandText = "VACUUM";
                 command.ExecuteNonQuery();
             }
+        }
+
+        /// <summary>
+        /// 释放引擎：每次压缩各自打开并关闭连接，没有其他要释放的资源
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 

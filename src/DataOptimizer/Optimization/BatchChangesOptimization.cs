@@ -70,7 +70,9 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
         private string ReplaceByMatchType(string source, MatchType matchType, Guid pkObject)
         {
             string replacedRule = string.Format("{0}='{1}'", matchType.ToString(), pkObject);
-            return source.Replace(GetMatchTypeString(source, matchType), replacedRule);
+            string matchTypeString = GetMatchTypeString(source, matchType);
+            //批处理参数中没有该主键时不替换
+            return matchTypeString.Length == 0 ? source : source.Replace(matchTypeString, replacedRule);
         }
 
         private List<PublicCompanyCommunity> DealedPublicCompanyCommunity(OptimizationContext context, List<PublicCompanyCommunity> unsyncedPublicCompanyCommunities)
@@ -119,7 +121,8 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
                     }
                 }
             }
-            else
+            //没有合并记录，或者最新的合并记录就是该小区时，使用该小区
+            if (string.IsNullOrEmpty(originalParameter) || originalPKCommunity == pkCommunity)
             {
                 var companyCommunities = DatabaseOperations.Query<PublicCompanyCommunity>(string.Format("SELECT c.PKCommunity,b.PKBlock,d.PKDistrict FROM Communities c JOIN Blocks b ON b.PKBlock=c.PKBlock JOIN Districts d ON d.PKDistrict=b.PKDistrict WHERE c.PKCommunity='{0}'", pkCommunity));
                 if (companyCommunities.Count() > 0)

@@ -25,8 +25,10 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
 
         protected override void OnOptimize(OptimizationContext context)
         {
-            var sqlCeEngine = new SqlCeEngine(DatabaseHelper.CurrentConnectionString);
-            sqlCeEngine.Compact(DatabaseHelper.CurrentConnectionString);
+            using (var sqlCeEngine = new SqlCeEngine(DatabaseHelper.CurrentConnectionString))
+            {
+                sqlCeEngine.Compact(DatabaseHelper.CurrentConnectionString);
+            }
             WriteGoodNews("客户端SqlCe数据库大小优化结束！");
         }
     }

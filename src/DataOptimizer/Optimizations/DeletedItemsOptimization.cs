@@ -56,6 +56,11 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             optimizingHouses.AddRange(deletedHouseDealSeconds.Select(item => item.PKHouse));
             optimizingHouses.AddRange(deletedHouseDealRents.Select(item => item.PKHouse));
 
+            //仍有未删除的HouseDeal使用的房源不能清理
+            const string selectUsedHouses = "SELECT PKHouse FROM HouseDealSecond WHERE DeleteStatus=0 AND PKHouse IS NOT NULL UNION SELECT PKHouse FROM HouseDealRent WHERE DeleteStatus=0 AND PKHouse IS NOT NULL";
+            var usedHouses = new HashSet<Guid>(DatabaseOperations.Query<Guid>(connection, selectUsedHouses));
+            optimizingHouses.RemoveAll(usedHouses.Contains);
+
             //清理房源相关记录
             WriteNormalNews("查找到删除的House记录共：{0}条，准备分批处理，每次清理{1}条相关数据...", new[] { optimizingHouses.Count.ToString(), DatabaseOptimizingStep.ToString() });
             while (optimizingHouses.Count > DatabaseOptimizingStep)

@@ -71,7 +71,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             string sqlInOptions =
                 DatabaseHelper.GetSqlInOptions(m_unsyncedElrerioReminders.Select(item => item.PKElrerioReminderUser).ToList());
 
-            DatabaseOperations.ExecuteSqls(new List<string>
+            bool succeed = DatabaseOperations.ExecuteSqls(new List<string>
                                                {
                                                    string.Format(
                                                        "DELETE FROM ElrerioReminderUsers WHERE PKElrerioReminderUser IN ({0})",
@@ -80,8 +80,15 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
                                                        "DELETE FROM Changes WHERE PKObject IN ({0})",
                                                        sqlInOptions)
                                                });
-            WriteGoodNews("成功优化{0}条向上未同步的FoowwReminderUsers记录！",
-                          m_unsyncedElrerioReminders.Count().ToString());
+            if (succeed)
+            {
+                WriteGoodNews("成功优化{0}条向上未同步的FoowwReminderUsers记录！",
+                              m_unsyncedElrerioReminders.Count().ToString());
+            }
+            else
+            {
+                WriteBadNews("未成功优化向上未同步的FoowwReminderUsers记录！");
+            }
         }
 
         private class ElrerioReminderUser

@@ -53,23 +53,31 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
 
             //清理对应
             const int deletingStep = 100;
+            bool succeed = true;
             if (deletingLocalHouseCompanyCommunities.Count > deletingStep)
             {
                 do
                 {
-                    DeleteLocalConflictedHouseCompanyCommunities(deletingLocalHouseCompanyCommunities.GetRange(0, deletingStep));
+                    succeed &= DeleteLocalConflictedHouseCompanyCommunities(deletingLocalHouseCompanyCommunities.GetRange(0, deletingStep));
                     deletingLocalHouseCompanyCommunities.RemoveRange(0, deletingStep);
                 }
                 while (deletingLocalHouseCompanyCommunities.Count > deletingStep);
             }
 
-            DeleteLocalConflictedHouseCompanyCommunities(deletingLocalHouseCompanyCommunities);
+            succeed &= DeleteLocalConflictedHouseCompanyCommunities(deletingLocalHouseCompanyCommunities);
 
-            WriteGoodNews("成功优化{0}条向下未同步的HouseCompanyCommunities记录！",
-                          unsyncedServerChanges.Count().ToString());
+            if (succeed)
+            {
+                WriteGoodNews("成功优化{0}条向下未同步的HouseCompanyCommunities记录！",
+                              unsyncedServerChanges.Count().ToString());
+            }
+            else
+            {
+                WriteBadNews("未成功优化向下未同步的HouseCompanyCommunities记录！");
+            }
         }
 
-        private static void DeleteLocalConflictedHouseCompanyCommunities(List<Guid> houseKeys)
+        private static bool DeleteLocalConflictedHouseCompanyCommunities(List<Guid> houseKeys)
         {
             //清理冲突对应的HouseCompanyCommunities数据
             IEnumerable<Guid> deletingHouseCompanyCommunities = DatabaseOperations.Query<Guid>(
@@ -82,7 +90,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             sqls.Add(deletingSql);
             string deletingChanges = String.Format(DeleteChangesTemplate, deletingHouseCompanyCommunityIds);
             sqls.Add(deletingChanges);
-            DatabaseOperations.ExecuteSqls(sqls);
+            return DatabaseOperations.ExecuteSqls(sqls);
         }
 
         /// <summary>
@@ -114,8 +122,8 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             string deleteChanges = string.Format(DeleteChangesTemplate, inOptions);
             sqls.Add(deleteChanges);
 
-            //为服务器缺少Changes记录写入Changes记录
-            foreach (Guid pkObject in syncedHouseCompanyCommunities)
+            //为服务器缺少Changes记录写入Changes记录（服务器上同一对象可能有多条Changes记录）
+            foreach (Guid pkObject in syncedHouseCompanyCommunities.Distinct())
             {
                 const string insertSql =
                     @"INSERT INTO Changes (PKChange,TableName,PKObject,ObjectID,OperateType,Version,HasFile,ScopeType,SyncType,SyncTime,Status,PKUser,PKCompany,PKCity,IsBatch)

@@ -143,7 +143,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
         {
             string sqlQueryTargetCommunity = string.Format(
                     @"SELECT b.PKDistrict, b.PKBlock, c.PKCommunity, c.Community As Name FROM Communities c JOIN Blocks b ON c.PKBlock = b.PKBlock
-                WHERE CHARINDEX(c.Community, '{0}') > 0 ORDER BY c.IsChecked, LEN(c.Community) DESC", houseDealDescription.Replace("'", "''"));
+                WHERE CHARINDEX(c.Community, '{0}') > 0 ORDER BY c.IsChecked DESC, LEN(c.Community) DESC", houseDealDescription.Replace("'", "''"));
             var targetCommunities = DatabaseOperations.Query<PublicCommunity>(connection, sqlQueryTargetCommunity);
             if (targetCommunities.Count() > 0)
             {
@@ -233,6 +233,11 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
                 // 从房源变更记录中查找可能包含小区关键词的地方
                 var houseDealKeys = from item in houseDeals select string.Format("'{0}'", item.PKHouseDeal.ToString());
                 string houseDealKeyQueryString = string.Join(",", houseDealKeys);
+                //房源没有业务记录时没有变更记录可查
+                if (houseDealKeyQueryString.Length == 0)
+                {
+                    continue;
+                }
                 GetPossibleCommunityNamesFromApplicationLogs(houseDealKeyQueryString, connection, possibleCommunityNames);
                 GetPossibleCommunityNamesFromBusinessTrackings(houseDealKeyQueryString, connection, possibleCommunityNames);
             }
@@ -391,6 +396,11 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
                 return firstCommunity;
             }
             string communityNameWithoutPhase = Regex.Replace(communityName, @"\d+期?|[一二三四五六七八九十]期", "").Trim();
+            //名称只有分期时，空名称会匹配所有小区
+            if (communityNameWithoutPhase.Length == 0)
+            {
+                return null;
+            }
             firstCommunity = QueryFirstOrDefault(connection, pkDistrict, communityNameWithoutPhase);
             if (firstCommunity != null)
             {
