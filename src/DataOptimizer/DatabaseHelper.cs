@@ -253,8 +253,8 @@ namespace Elrerio.Soft.Tools.DataOptimizer
         private static bool CheckDataCenterSettings(string sharedKeyFile, ref string password)
         {
             string[] datacenterSettings = Utilities.Encrypt.DecodeString(File.ReadAllText(sharedKeyFile)).Split('|');
-            const int setttingItemsCount = 2;
-            if (datacenterSettings.Length != setttingItemsCount)
+            const int settingItemsCount = 2;
+            if (datacenterSettings.Length != settingItemsCount)
             {
                 password = "";
                 return false;

@@ -45,8 +45,8 @@ namespace Elrerio.Soft.Tools.DataOptimizer
                 try
                 {
                     if (reader == null) { return list; }
-                    Dictionary<string, int> drleut = GetColumnNameAndIndexMap(reader);
-                    list = ConvertDataReater<T>(reader, drleut);
+                    Dictionary<string, int> columnNameAndIndexMap = GetColumnNameAndIndexMap(reader);
+                    list = ConvertDataReader<T>(reader, columnNameAndIndexMap);
                     
                     reader.Dispose();
                     return list; }
@@ -69,7 +69,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer
             return columnNameAndIndexMap;
         }
 
-        private static List<T> ConvertDataReater<T>(IDataReader dataReader, Dictionary<string, int> columnNameAndIndexMap) where T : new()
+        private static List<T> ConvertDataReader<T>(IDataReader dataReader, Dictionary<string, int> columnNameAndIndexMap) where T : new()
         {
             List<T> recordGroup = new List<T>();
 

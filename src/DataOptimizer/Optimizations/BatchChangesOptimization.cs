@@ -10,7 +10,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
 {
     class BatchChangesOptimization : Optimization
     {
-        string m_queryMegerCompanyCommunitySqlFormat = "SELECT TOP(1) BatchParameter FROM Changes WHERE BatchParameter LIKE '%Update HouseCompanyCommunities%' AND  BatchParameter LIKE '%{0}%'";
+        string m_queryMergeCompanyCommunitySqlFormat = "SELECT TOP(1) BatchParameter FROM Changes WHERE BatchParameter LIKE '%Update HouseCompanyCommunities%' AND  BatchParameter LIKE '%{0}%'";
         string m_queryCommunityDetailSqlFormat = @"SELECT cc.PKCommunity,b.PKBlock,d.PKDistrict,cc.PKCompanyCommunity FROM CompanyCommunities cc JOIN Communities c ON cc.PKCommunity=c.PKCommunity 
         JOIN Blocks b ON b.PKBlock=c.PKBlock JOIN Districts d ON d.PKDistrict=b.PKDistrict WHERE cc.PKCompanyCommunity='{0}'";
 
@@ -111,13 +111,13 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
 
                 if (originalPKCommunity != default(Guid) && originalPKCommunity != pkCommunity)
                 {
-                    var megerCompanyCommunities = DatabaseOperations.Query<PublicCompanyCommunity>(string.Format("SELECT c.PKCommunity,b.PKBlock,d.PKDistrict FROM Communities c JOIN Blocks b ON b.PKBlock=c.PKBlock JOIN Districts d ON d.PKDistrict=b.PKDistrict WHERE c.PKCommunity='{0}'", originalPKCommunity));
+                    var mergeCompanyCommunities = DatabaseOperations.Query<PublicCompanyCommunity>(string.Format("SELECT c.PKCommunity,b.PKBlock,d.PKDistrict FROM Communities c JOIN Blocks b ON b.PKBlock=c.PKBlock JOIN Districts d ON d.PKDistrict=b.PKDistrict WHERE c.PKCommunity='{0}'", originalPKCommunity));
 
-                    if (megerCompanyCommunities.Count() > 0)
+                    if (mergeCompanyCommunities.Count() > 0)
                     {
-                        megerCompanyCommunities.First().PKCompanyCommunity = companyCommunity.PKCompanyCommunity;
-                        megerCompanyCommunities.First().BatchParameters = companyCommunity.BatchParameters;
-                        return megerCompanyCommunities.First();
+                        mergeCompanyCommunities.First().PKCompanyCommunity = companyCommunity.PKCompanyCommunity;
+                        mergeCompanyCommunities.First().BatchParameters = companyCommunity.BatchParameters;
+                        return mergeCompanyCommunities.First();
                     }
                 }
             }
@@ -137,33 +137,33 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
 
         private PublicCompanyCommunity GetByDealPKCompanyCommunity(PublicCompanyCommunity companyCommunity)
         {
-            var originalParameters = DatabaseOperations.Query<string>(string.Format(m_queryMegerCompanyCommunitySqlFormat, companyCommunity.PKCompanyCommunity));
+            var originalParameters = DatabaseOperations.Query<string>(string.Format(m_queryMergeCompanyCommunitySqlFormat, companyCommunity.PKCompanyCommunity));
             var originalParameter = originalParameters.Count() > 0 ? originalParameters.First() : null;
 
-            PublicCompanyCommunity megerCompanyCommunity = null;
-            Guid megerPKCompanyCommunity = default(Guid);
+            PublicCompanyCommunity mergeCompanyCommunity = null;
+            Guid mergePKCompanyCommunity = default(Guid);
 
             if (!string.IsNullOrEmpty(originalParameter))
             {
-                megerPKCompanyCommunity = ConvertStringToGuid(GetMatchTypeString(originalParameter, MatchType.PKCompanyCommunity));
-                if (megerPKCompanyCommunity != default(Guid))
+                mergePKCompanyCommunity = ConvertStringToGuid(GetMatchTypeString(originalParameter, MatchType.PKCompanyCommunity));
+                if (mergePKCompanyCommunity != default(Guid))
                 {
-                    megerCompanyCommunity = MatchByPKCompanyCommunity(companyCommunity, megerPKCompanyCommunity);
-                    if (megerCompanyCommunity != null)
-                        return megerCompanyCommunity;
+                    mergeCompanyCommunity = MatchByPKCompanyCommunity(companyCommunity, mergePKCompanyCommunity);
+                    if (mergeCompanyCommunity != null)
+                        return mergeCompanyCommunity;
                 }
             }
             return null;
         }
 
-        private PublicCompanyCommunity MatchByPKCompanyCommunity(PublicCompanyCommunity companyCommunity, Guid megerPKCompanyCommunity)
+        private PublicCompanyCommunity MatchByPKCompanyCommunity(PublicCompanyCommunity companyCommunity, Guid mergePKCompanyCommunity)
         {
-            var megerDetails = DatabaseOperations.Query<PublicCompanyCommunity>(string.Format(m_queryCommunityDetailSqlFormat, megerPKCompanyCommunity));
-            if (megerDetails.Count() > 0)
+            var mergeDetails = DatabaseOperations.Query<PublicCompanyCommunity>(string.Format(m_queryCommunityDetailSqlFormat, mergePKCompanyCommunity));
+            if (mergeDetails.Count() > 0)
             {
-                megerDetails.First().PKCompanyCommunity = companyCommunity.PKCompanyCommunity;
-                megerDetails.First().BatchParameters = companyCommunity.BatchParameters;
-                return megerDetails.First();
+                mergeDetails.First().PKCompanyCommunity = companyCommunity.PKCompanyCommunity;
+                mergeDetails.First().BatchParameters = companyCommunity.BatchParameters;
+                return mergeDetails.First();
             }
             return null;
         }

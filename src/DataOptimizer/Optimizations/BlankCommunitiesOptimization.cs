@@ -251,9 +251,9 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
         /// <param name="possibleCommunityNames"></param>
         private void GetPossibleCommunityNamesFromApplicationLogs(string houseDealKeyQueryString, IDbConnection connection, List<string> possibleCommunityNames)
         {
-            string sqlQueryPossibleCommunityInBusinessTracking = string.Format(
+            string sqlQueryPossibleCommunityInApplicationLogs = string.Format(
                 "SELECT Description FROM ApplicationLogs WHERE PKBusiness IN ({0}) AND Description LIKE '%【小区】%' ORDER BY OperateTime DESC", houseDealKeyQueryString);
-            GetPossibleCommunityNames(sqlQueryPossibleCommunityInBusinessTracking, connection, possibleCommunityNames);
+            GetPossibleCommunityNames(sqlQueryPossibleCommunityInApplicationLogs, connection, possibleCommunityNames);
         }
 
         /// <summary>
@@ -424,8 +424,8 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             }
             if (bracketIndex > 0)
             {
-                string communityNameWithoutPhase = communityName.Substring(0, bracketIndex);
-                firstCommunity = QueryFirstOrDefault(connection, pkDistrict, communityNameWithoutPhase);
+                string communityNameWithoutBrackets = communityName.Substring(0, bracketIndex);
+                firstCommunity = QueryFirstOrDefault(connection, pkDistrict, communityNameWithoutBrackets);
                 if (firstCommunity != null)
                 {
                     return firstCommunity;
@@ -443,8 +443,8 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             for (int len = startLength; len >= endLength; len--)
             {
                 // 从头开始截取名称
-                string communityNameWithoutSpace = communityNameWithoutPhase.Substring(0, len);
-                firstCommunity = QueryFirstOrDefault(connection, pkDistrict, communityNameWithoutSpace);
+                string subCommunityName = communityNameWithoutPhase.Substring(0, len);
+                firstCommunity = QueryFirstOrDefault(connection, pkDistrict, subCommunityName);
                 if (firstCommunity != null)
                 {
                     return firstCommunity;

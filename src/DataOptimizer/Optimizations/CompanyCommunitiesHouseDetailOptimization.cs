@@ -14,8 +14,8 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             string sqlCount =
                 string.Format("SELECT SUM(t.Count) FROM (SELECT COUNT(*) as Count {0}) t",
                     string.Format(QueryCurrentUsedCompanyCommunitySqlFormat, context.PKCompany));
-            string tileMessage = "私有楼盘 - 房源列表小区名称显示错误";
-            return NeedOptimizeByCountCondition(context, sqlCount, tileMessage);
+            string titleMessage = "私有楼盘 - 房源列表小区名称显示错误";
+            return NeedOptimizeByCountCondition(context, sqlCount, titleMessage);
         }
 
         protected override void OnOptimize(OptimizationContext context)

@@ -41,15 +41,15 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             DeleteElrerioReminderUsers();
         }
 
-        private void GetElrerioReminderUserWithServer(OptimizationContext context, List<ElrerioReminderUser> unsyncedElrerioReminderQuerySql)
+        private void GetElrerioReminderUserWithServer(OptimizationContext context, List<ElrerioReminderUser> unsyncedElrerioReminders)
         {
-            const string string1 = "SELECT PKElrerioReminder FROM ElrerioReminderUsers WHERE PKUser ='{0}' AND PKElrerioReminder IN ({1})";
+            const string queryServerRemindersSqlFormat = "SELECT PKElrerioReminder FROM ElrerioReminderUsers WHERE PKUser ='{0}' AND PKElrerioReminder IN ({1})";
             //所有查询
-            foreach (IGrouping<Guid, ElrerioReminderUser> userReminders in unsyncedElrerioReminderQuerySql.ToLookup(item => item.PKUser))
+            foreach (IGrouping<Guid, ElrerioReminderUser> userReminders in unsyncedElrerioReminders.ToLookup(item => item.PKUser))
             {
                 var userReminderRecords = userReminders.ToList();
                 List<Guid> userElrerioReminderRecords = userReminderRecords.Select(reminder => reminder.PKElrerioReminder).ToList();
-                DataTable dt = DatabaseHelper.GetDataFromServer(context, string.Format(string1, userReminders.Key, DatabaseHelper.GetSqlInOptions(userElrerioReminderRecords)));
+                DataTable dt = DatabaseHelper.GetDataFromServer(context, string.Format(queryServerRemindersSqlFormat, userReminders.Key, DatabaseHelper.GetSqlInOptions(userElrerioReminderRecords)));
                 //查询查询完成
 
                 foreach (DataRow row in dt.Rows)
