@@ -34,7 +34,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
         #region InitializeOptimizingCompanyCommunities
         private void InitializeOptimizingCompanyCommunities()
         {
-            string sql = String.Format("SELECT PKCompanyCommunity, cc.Name, PKCommunity, PKDistrict FROM CompanyCommunities cc JOIN CompanyBlocks cb ON cc.PKCompanyBlock=cb.PKCompanyBlock WHERE PKCommunity NOT IN (SELECT PKCommunity FROM Communities)");
+            string sql = "SELECT PKCompanyCommunity, cc.Name, PKCommunity, PKDistrict FROM CompanyCommunities cc JOIN CompanyBlocks cb ON cc.PKCompanyBlock=cb.PKCompanyBlock WHERE PKCommunity NOT IN (SELECT PKCommunity FROM Communities)";
             m_optimizingCompanyCommunities = DatabaseOperations.Query<CompanyCommunity>(sql);
             WriteNormalNews("共检查到{0}个私有楼盘字典需要优化...", m_optimizingCompanyCommunities.Count().ToString());
         }

@@ -1,6 +1,4 @@
 using System.Data.SqlServerCe;
-using Utilities;
-using Action = System.Action;
 
 namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
 {

@@ -147,15 +147,13 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
         {
             string conflictedChangesQuerySql = string.Format("SELECT PKObject FROM Changes WITH(NOLOCK) WHERE PKObject IN (SELECT PKHouseCompanyCommunity FROM HouseCompanyCommunities WITH(NOLOCK) WHERE PKHouse IN ({0}))",
                                                               DatabaseHelper.GetSqlInOptions(unsyncedHouses));
-            DataTable dt = DatabaseHelper.GetDataFromServer(context, conflictedChangesQuerySql);
-            return dt;
+            return DatabaseHelper.GetDataFromServer(context, conflictedChangesQuerySql);
         }
         private DataTable GetConflictedHousesFromServer(OptimizationContext context, IEnumerable<Guid> unsyncedHouseCompanyCommunityChanges)
         {
             string conflictedChangesQuerySql = string.Format(SelectPKHouseTemplate,
                                                               DatabaseHelper.GetSqlInOptions(unsyncedHouseCompanyCommunityChanges));
-            DataTable dt = DatabaseHelper.GetDataFromServer(context, conflictedChangesQuerySql);
-            return dt;
+            return DatabaseHelper.GetDataFromServer(context, conflictedChangesQuerySql);
         }
     }
 }

@@ -58,7 +58,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer.Optimizations
             List<string> sqls = new List<string>();
             foreach (var houseCommunity in houseCompanyCommunityList.Where((item) => item.Item2.HasValue))
             {
-                Guid pkHouseCompanyCommunity = System.Guid.NewGuid();
+                Guid pkHouseCompanyCommunity = Guid.NewGuid();
                 string insertSql = string.Format(@"INSERT INTO HouseCompanyCommunities(PKHouseCompanyCommunity,PKHouse,PKCompanyCommunity) 
                 VALUES ('{0}','{1}','{2}')", pkHouseCompanyCommunity, houseCommunity.Item1, houseCommunity.Item2);
                 sqls.Add(insertSql);
