@@ -17,7 +17,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer
     {
         #region Private Fields
 
-        private const string OptimizationSeperator = "**************************************************";
+        private const string OptimizationSeparator = "**************************************************";
         private const string DatabaseFile = "ElrerioCE.sdf";
         private static readonly string BackupFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OptimizationBackup");
         private List<Optimization> m_optimizations = new List<Optimization>();
@@ -68,7 +68,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer
         {
             try
             {
-                Logger.Instance.WriteMessage(OptimizationSeperator);
+                Logger.Instance.WriteMessage(OptimizationSeparator);
 
                 //初始化数据库信息
                 DatabaseHelper.Initialize();
@@ -90,7 +90,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer
                             return;
                         }
                     }
-                    Logger.Instance.WriteMessage(OptimizationSeperator);
+                    Logger.Instance.WriteMessage(OptimizationSeparator);
                 }
             }
             catch (Exception ex)
@@ -244,7 +244,7 @@ namespace Elrerio.Soft.Tools.DataOptimizer
             File.Copy(src, dst, true);
             m_databaseBackedUp = true;
             Logger.Instance.WriteMessage("数据库文件已经备份到Backup目录！");
-            Logger.Instance.WriteMessage(OptimizationSeperator);
+            Logger.Instance.WriteMessage(OptimizationSeparator);
         }
 
         private void RestoreDatabase()
